@@ -153,7 +153,7 @@ public partial class AddSongWindow : Window
         ImportStatusText.Text = "Searching for songs...";
         // Progress captures the UI context here, so the callback runs on the UI thread even when
         // Report is called from Task.Run.
-        var progress = new Progress<(string Status, int Completed, int Total, bool Indeterminate)>(update =>
+        IProgress<(string Status, int Completed, int Total, bool Indeterminate)> progress = new Progress<(string Status, int Completed, int Total, bool Indeterminate)>(update =>
         {
             ImportStatusText.Text = update.Status;
             ImportProgressBar.IsIndeterminate = update.Indeterminate;

@@ -7,6 +7,10 @@ namespace LannoFen.Models
         public string Title { get; set; } = "";
         public string Artist { get; set; } = "";
         /// <summary>
+        /// 1-based place in the reserved-song queue.
+        /// </summary>
+        public int Position { get; set; }
+        /// <summary>
         /// New songs default to the "OPM" category.
         /// </summary>
         public string Category { get; set; } = "OPM";

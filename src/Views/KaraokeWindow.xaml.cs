@@ -439,6 +439,7 @@ public partial class KaraokeWindow : UserControl
         {
             "Navy" => Color.FromRgb(8, 24, 48),
             "Purple" => Color.FromRgb(36, 12, 48),
+            "DarkSlateGray" => Colors.DarkSlateGray,
             _ => Color.FromRgb(0, 0, 0)
         };
         // Opacity is a percentage mapped to a byte alpha; for example 80 gives round(204.0) = 204.
@@ -497,6 +498,10 @@ public partial class KaraokeWindow : UserControl
             "Cyan" => Brushes.Cyan,
             "Green" => Brushes.Lime,
             "Pink" => Brushes.HotPink,
+            "Lime" => Brushes.Lime,
+            "Orange" => Brushes.Orange,
+            "Red" => Brushes.Red,
+            "Purple" => Brushes.Purple,
             "Blue" when highlight => new SolidColorBrush(Color.FromRgb(75, 115, 255)),
             _ => Brushes.White
         };
