@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         background.A = (byte)Math.Round(Math.Clamp(settings.PickerOpacity, 0, 100) * 2.55);
         PickerPanel.Background = new SolidColorBrush(background);
         var text = new SolidColorBrush(ColorFromName(settings.PickerTextColor, Colors.White));
-        SongList.Foreground = FolderList.Foreground = FoldersHeading.Foreground = text;
+        SongList.Foreground = FolderList.Foreground = FoldersHeading.Foreground = PickerMessage.Foreground = text;
         SongList.FontSize = settings.PickerFontSize;
     }
 

@@ -11,9 +11,17 @@ public class VideoView : WindowsFormsHost
     private readonly System.Windows.Forms.Panel _surface = new() { BackColor = System.Drawing.Color.Black };
     private MediaPlayer? _mediaPlayer;
 
-    public VideoView() => Child = _surface;
+    public VideoView()
+    {
+        Child = _surface;
+        // The panel gets its window once the host is shown, and a new one if it is ever re-created.
+        _surface.HandleCreated += (_, _) =>
+        {
+            if (_mediaPlayer is not null) _mediaPlayer.Hwnd = _surface.Handle;
+        };
+    }
 
-    /// <summary>The player whose video is shown here; a player set to null stops drawing here.</summary>
+    /// <summary>The player whose video is drawn here.</summary>
     public MediaPlayer? MediaPlayer
     {
         get => _mediaPlayer;
@@ -21,7 +29,7 @@ public class VideoView : WindowsFormsHost
         {
             if (_mediaPlayer is not null) _mediaPlayer.Hwnd = System.IntPtr.Zero;
             _mediaPlayer = value;
-            if (value is not null) value.Hwnd = _surface.Handle;
+            if (value is not null && _surface.IsHandleCreated) value.Hwnd = _surface.Handle;
         }
     }
 }
