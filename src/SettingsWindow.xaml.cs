@@ -59,9 +59,10 @@ public partial class SettingsWindow : Window
         PickerAccentColorBox.SelectionChanged += Setting_Changed;
         PickerTextColorBox.SelectionChanged += Setting_Changed;
         // Closing flushes any save still waiting on the timer; without this, edits made in the
-        // last 250 ms would be lost.
+        // last 250 ms would be lost. With none waiting, closing writes nothing.
         Closed += (_, _) =>
         {
+            if (!_saveTimer.IsEnabled) return;
             _saveTimer.Stop();
             SaveSettings();
         };

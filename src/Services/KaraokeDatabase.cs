@@ -476,8 +476,8 @@ WHERE Code <> '' AND Code NOT GLOB '*[^0-9]*';";
             using (SqliteCommand deleteRoots = con.CreateCommand())
             {
                 deleteRoots.Transaction = tx;
-                // Exact matching is needed here because SourceFolders stores each folder without
-                // its trailing separator, which the prefix test alone would miss.
+                // Exact matching is needed here because SourceFolders stores each folder other than
+                // a root without its trailing separator, which the prefix test alone would miss.
                 deleteRoots.CommandText = BuildFolderDeleteCommand(deleteRoots, normalizedFolders, "Path", includeExactMatch: true);
                 deleteRoots.ExecuteNonQuery();
             }
@@ -562,9 +562,9 @@ WHERE Code <> '' AND Code NOT GLOB '*[^0-9]*';";
             {
                 rememberFolder.Transaction = tx;
                 rememberFolder.CommandText = "INSERT OR IGNORE INTO SourceFolders(Path) VALUES($path);";
-                // Stored without the trailing separator, which the exact match in RemoveFolders
-                // depends on.
-                rememberFolder.Parameters.AddWithValue("$path", folder.TrimEnd(Path.DirectorySeparatorChar));
+                // Stored without the trailing separator, except for a root such as "C:\", which the
+                // exact match in RemoveFolders depends on.
+                rememberFolder.Parameters.AddWithValue("$path", Path.TrimEndingDirectorySeparator(folder));
                 rememberFolder.ExecuteNonQuery();
             }
 

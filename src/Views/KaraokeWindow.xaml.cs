@@ -233,7 +233,8 @@ public partial class KaraokeWindow : UserControl
     {
         _lyricTimer.Stop();
         _midiPlayer?.Stop();
-        StopCdgPlayback();
+        // The CD+G path is kept, so resuming plays the companion again from the start with the audio.
+        _cdgPlayer.Stop();
 
         if (Video.Source is not null) Video.Stop();
 

@@ -107,6 +107,12 @@ public class KaraokeDatabaseTests : DataFolderTest
         Assert.Equal([(SongPath("Music2"), 1)], db.GetImportedFolderSummaries());
         Assert.Equal((0, 3), (progress.Reports[0].Done, progress.Reports[0].Total));
         Assert.Equal((3, 3), (progress.Reports[^1].Done, progress.Reports[^1].Total));
+
+        string driveRoot = Path.GetPathRoot(Root)!;
+        db.SyncFolder(driveRoot, [new Song { Title = "Top", Artist = "A", FilePath = SongPath("top.mp3") }]);
+        Assert.Equal([(driveRoot, 1), (SongPath("Music2"), 0)], db.GetImportedFolderSummaries());
+        db.RemoveFolders([driveRoot]);
+        Assert.Empty(db.GetImportedFolderSummaries());
     }
 
     [Fact]
