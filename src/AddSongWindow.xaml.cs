@@ -168,7 +168,7 @@ public partial class AddSongWindow : Window
         try
         {
             string folderPath = dialog.SelectedPath;
-            (int totalFiles, (int added, int updated)) = await Threading.Tasks.Task.Run(() =>
+            (int totalFiles, (int added, int removed)) = await Threading.Tasks.Task.Run(() =>
             {
                 // Inaccessible subfolders are skipped instead of aborting the whole enumeration.
                 var enumeration = new IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, ReturnSpecialDirectories = false };
@@ -240,8 +240,8 @@ public partial class AddSongWindow : Window
 
                 // Switches to an indeterminate bar because the sync reports no count.
                 progress.Report(("Updating the song library...", 0, 0, true));
-                (int addedSongs, int updatedSongs) = new KaraokeDatabase().SyncFolder(folderPath, imported);
-                return (supportedFiles.Count, (addedSongs, updatedSongs));
+                (int addedSongs, int removedSongs) = new KaraokeDatabase().SyncFolder(folderPath, imported);
+                return (supportedFiles.Count, (addedSongs, removedSongs));
             });
 
             // An empty folder shows a message and leaves the dialog open.
@@ -251,7 +251,7 @@ public partial class AddSongWindow : Window
                 return;
             }
 
-            // Only the added count is shown; the updated count is returned but not displayed.
+            // Only the added count is shown; the removed count is returned but not displayed.
             MessageBox.Show($"Folder added: {added} new songs from {totalFiles} files.");
             DialogResult = true;
         }

@@ -545,12 +545,12 @@ WHERE Code <> '' AND Code NOT GLOB '*[^0-9]*';";
             // Scanned songs outside the folder are ignored. When two scanned songs share a path,
             // ignoring case, only the first is kept.
             var folder = NormalizeFolder(folderPath);
-            List<Song> removable = scannedSongs
+            List<Song> songsInFolder = scannedSongs
                 .Where(song => IsWithinFolder(song.FilePath, folder))
                 .GroupBy(song => NormalizePath(song.FilePath), StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
                 .ToList();
-            HashSet<string> scannedPaths = removable
+            HashSet<string> scannedPaths = songsInFolder
                 .Select(song => NormalizePath(song.FilePath))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -596,7 +596,7 @@ WHERE Code <> '' AND Code NOT GLOB '*[^0-9]*';";
             // last until the renumbering at the end.
             long nextCode = GetNextSongCode(con, tx);
             int added = 0;
-            foreach (Song song in removable)
+            foreach (Song song in songsInFolder)
             {
                 string normalizedPath = NormalizePath(song.FilePath);
                 if (rows.TryGetValue(normalizedPath, out var existingRows))

@@ -686,10 +686,10 @@ public partial class KaraokeWindow : UserControl
         _currentCdgPath = IsAudioFile(songExtension)
             ? Path.ChangeExtension(song.FilePath!, ".cdg")
             : null;
-        var hasCdCdg = !string.IsNullOrWhiteSpace(_currentCdgPath) && File.Exists(_currentCdgPath);
+        var hasCdg = !string.IsNullOrWhiteSpace(_currentCdgPath) && File.Exists(_currentCdgPath);
 
         // Do not draw an empty sentence box over an active CD+G screen.
-        LyricsPanel.Visibility = hasCdCdg ? Visibility.Collapsed : Visibility.Visible;
+        LyricsPanel.Visibility = hasCdg ? Visibility.Collapsed : Visibility.Visible;
         UpdateCdgVisibility();
 
         var isMidiSong = songExtension.Equals(".mid", StringComparison.OrdinalIgnoreCase) ||
