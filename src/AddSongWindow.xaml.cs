@@ -8,8 +8,6 @@ using Microsoft.Win32;
 using LannoFen.Models;
 using LannoFen.Services;
 using Forms = System.Windows.Forms;
-using IO = System.IO;
-using Threading = System.Threading;
 
 namespace LannoFen;
 
@@ -168,22 +166,22 @@ public partial class AddSongWindow : Window
         try
         {
             string folderPath = dialog.SelectedPath;
-            (int totalFiles, (int added, int removed)) = await Threading.Tasks.Task.Run(() =>
+            (int totalFiles, (int added, int removed)) = await Task.Run(() =>
             {
                 // Inaccessible subfolders are skipped instead of aborting the whole enumeration.
-                var enumeration = new IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, ReturnSpecialDirectories = false };
+                var enumeration = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, ReturnSpecialDirectories = false };
                 // Sorting makes the import order stable across runs regardless of file-system
                 // order.
-                List<string> supportedFiles = IO.Directory.EnumerateFiles(folderPath, "*", enumeration)
-                    .Where(file => SupportedExtensions.Contains(IO.Path.GetExtension(file)))
+                List<string> supportedFiles = Directory.EnumerateFiles(folderPath, "*", enumeration)
+                    .Where(file => SupportedExtensions.Contains(Path.GetExtension(file)))
                     .OrderBy(file => file, StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 var imported = new List<Song>(supportedFiles.Count);
                 for (int index = 0; index < supportedFiles.Count; index++)
                 {
                     string filePath = supportedFiles[index];
-                    string fileName = IO.Path.GetFileNameWithoutExtension(filePath);
-                    string lyricsPath = LyricsHelper.GetCandidateLyricsFiles(filePath).FirstOrDefault(IO.File.Exists) ?? string.Empty;
+                    string fileName = Path.GetFileNameWithoutExtension(filePath);
+                    string lyricsPath = LyricsHelper.GetCandidateLyricsFiles(filePath).FirstOrDefault(File.Exists) ?? string.Empty;
                     (string textTitle, string textArtist) = LyricsHelper.ReadSongMetadataForMediaFile(filePath);
                     // Embedded metadata is read only for MIDI and KAR; other files get blank
                     // values so the chain falls through to the file name.
@@ -192,7 +190,7 @@ public partial class AddSongWindow : Window
                         : new MidiSongMetadata(string.Empty, string.Empty);
                     (string fileNameTitle, string fileNameArtist) = LyricsHelper.ReadFileNameMetadata(filePath);
                     bool titleThenArtistFileName = LyricsHelper.HasTitleThenArtistFileName(filePath);
-                    bool preferFileNameOrder = IO.Path.GetExtension(filePath).Equals(".kar", StringComparison.OrdinalIgnoreCase)
+                    bool preferFileNameOrder = Path.GetExtension(filePath).Equals(".kar", StringComparison.OrdinalIgnoreCase)
                         && fileNameTitle.Any(char.IsLetter);
 
                     // Same priority chain as Browse_Click; keep the two in step.

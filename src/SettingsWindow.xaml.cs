@@ -149,7 +149,7 @@ public partial class SettingsWindow : Window
         QueueAutoSave();
     }
 
-    private void PickerTitleBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void PickerTitleBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         QueueAutoSave();
     }
@@ -173,7 +173,7 @@ public partial class SettingsWindow : Window
 
     private void Browse_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Filter = "Image Files|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.tif;*.tiff|Video Files|*.mp4;*.mkv;*.avi;*.wmv;*.mov;*.flv;*.webm;*.mpeg;*.mpg;*.3gp;*.m4v|All Files|*.*",
             Title = "Choose looping background"
@@ -212,7 +212,7 @@ public partial class SettingsWindow : Window
 
     private void BrowseSoundFont_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Filter = "SoundFont 2 files (*.sf2)|*.sf2|All files (*.*)|*.*",
             Title = "Choose MIDI SoundFont"

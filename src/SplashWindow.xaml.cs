@@ -11,10 +11,10 @@ public partial class SplashWindow : System.Windows.Window
         InitializeComponent();
         // The logo is optional; if the file is not beside the executable, the image stays empty
         // and no exception is thrown.
-        var logoPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "it_tech_futuristic_cutout.png");
-        if (System.IO.File.Exists(logoPath))
+        var logoPath = Path.Combine(AppContext.BaseDirectory, "Assets", "it_tech_futuristic_cutout.png");
+        if (File.Exists(logoPath))
         {
-            LogoImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(logoPath));
+            LogoImage.Source = new BitmapImage(new Uri(logoPath));
         }
     }
 

@@ -629,12 +629,12 @@ SET Title = CASE
     Lyrics = CASE WHEN $lyrics <> '' THEN $lyrics ELSE Lyrics END
 WHERE Id = $id;";
                     update.Parameters.AddWithValue("$title", song.Title);
-                    update.Parameters.AddWithValue("$titleFromText", song.TitleFromTextMetadata == true ? 1 : 0);
-                    update.Parameters.AddWithValue("$titleFromTitleArtistFileName", song.TitleArtistOrderFromFileName == true ? 1 : 0);
+                    update.Parameters.AddWithValue("$titleFromText", song.TitleFromTextMetadata ? 1 : 0);
+                    update.Parameters.AddWithValue("$titleFromTitleArtistFileName", song.TitleArtistOrderFromFileName ? 1 : 0);
                     update.Parameters.AddWithValue("$fileName", Path.GetFileNameWithoutExtension(normalizedPath));
                     update.Parameters.AddWithValue("$artist", song.Artist);
-                    update.Parameters.AddWithValue("$artistFromText", song.ArtistFromTextMetadata == true ? 1 : 0);
-                    update.Parameters.AddWithValue("$artistFromTitleArtistFileName", song.TitleArtistOrderFromFileName == true ? 1 : 0);
+                    update.Parameters.AddWithValue("$artistFromText", song.ArtistFromTextMetadata ? 1 : 0);
+                    update.Parameters.AddWithValue("$artistFromTitleArtistFileName", song.TitleArtistOrderFromFileName ? 1 : 0);
                     update.Parameters.AddWithValue("$lyricsFile", song.LyricsFilePath);
                     update.Parameters.AddWithValue("$lyrics", song.Lyrics);
                     update.Parameters.AddWithValue("$id", existingRows[0]);

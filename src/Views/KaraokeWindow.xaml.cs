@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using LannoFen.Models;
 using LannoFen.Services;
 
 namespace LannoFen.Views;
@@ -26,7 +27,7 @@ public partial class KaraokeWindow : UserControl
     private bool _isDraggingSeekSlider;
     private bool _isUpdatingCdgSeekSlider;
     private bool _isDraggingCdgSeekSlider;
-    private LannoFen.Models.Song? _currentSong;
+    private Song? _currentSong;
     private bool _playbackEndRaised;
     private int _backgroundVideoIndex;
     private bool _isPickerVisible;
@@ -43,16 +44,16 @@ public partial class KaraokeWindow : UserControl
     /// <summary>
     /// Raised when the operator chooses a song from the reserved list.
     /// </summary>
-    public event Action<LannoFen.Models.Song>? ReservedSongSelected;
+    public event Action<Song>? ReservedSongSelected;
 
     /// <summary>
     /// Raised when the operator removes a song from the reserved list.
     /// </summary>
-    public event Action<LannoFen.Models.Song>? ReservedSongRemoveRequested;
+    public event Action<Song>? ReservedSongRemoveRequested;
     /// <summary>
     /// Raised once when the current song reaches its natural playback end.
     /// </summary>
-    public event Action<LannoFen.Models.Song>? PlaybackEnded;
+    public event Action<Song>? PlaybackEnded;
 
     /// <summary>
     /// Constructor
@@ -113,10 +114,9 @@ public partial class KaraokeWindow : UserControl
         // Capture the position before ShowSong disposes the old MIDI player; the new player starts
         // at zero and is moved back afterwards.
         var position = _midiPlayer.Position;
-        var song = _currentSong;
         // ShowSong rebuilds the player and reloads the SoundFont from settings, which is how the
         // new SoundFont takes effect.
-        ShowSong(song);
+        ShowSong(_currentSong);
         SeekPlayback(position);
         // ShowSong always starts playback, so a paused song is paused again right after the seek.
         if (keepPaused) PausePlayback();
@@ -256,14 +256,14 @@ public partial class KaraokeWindow : UserControl
     /// <summary>
     /// Updates the reserved-song list shown at the top of the player display.
     /// </summary>
-    public void SetReservedSongs(IEnumerable<LannoFen.Models.Song> songs)
+    public void SetReservedSongs(IEnumerable<Song> songs)
     {
-        var selected = ReservedSongsList.SelectedItem as LannoFen.Models.Song;
+        var selected = ReservedSongsList.SelectedItem as Song;
         // A fresh list replaces the source, so the selection is matched again by Id rather than by
         // reference.
         ReservedSongsList.ItemsSource = songs.ToList();
         if (selected is not null)
-            ReservedSongsList.SelectedItem = ReservedSongsList.Items.Cast<LannoFen.Models.Song>()
+            ReservedSongsList.SelectedItem = ReservedSongsList.Items.Cast<Song>()
                 .FirstOrDefault(song => song.Id == selected.Id);
     }
 
@@ -274,7 +274,7 @@ public partial class KaraokeWindow : UserControl
         if (IsReservedSongRemoveButtonUnderPointer())
             return;
 
-        if (ReservedSongsList.SelectedItem is LannoFen.Models.Song song)
+        if (ReservedSongsList.SelectedItem is Song song)
         {
             ReservedSongSelected?.Invoke(song);
             // Clearing the selection lets the same song be picked again later and raise
@@ -285,7 +285,7 @@ public partial class KaraokeWindow : UserControl
 
     private void ReservedSongRemoveButton_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is Button { DataContext: LannoFen.Models.Song song })
+        if (sender is Button { DataContext: Song song })
             ReservedSongRemoveRequested?.Invoke(song);
         e.Handled = true;
     }
@@ -294,7 +294,7 @@ public partial class KaraokeWindow : UserControl
     {
         // Walks up from the element under the mouse, because the hit element is usually the X
         // TextBlock inside the button, not the button itself.
-        for (var source = Mouse.DirectlyOver as DependencyObject; source is not null; source = System.Windows.Media.VisualTreeHelper.GetParent(source))
+        for (var source = Mouse.DirectlyOver as DependencyObject; source is not null; source = VisualTreeHelper.GetParent(source))
             if (source is Button { Tag: string tag } && tag == "RemoveReservedSong")
                 return true;
         return false;
@@ -441,7 +441,7 @@ public partial class KaraokeWindow : UserControl
             "Navy" => Color.FromRgb(8, 24, 48),
             "Purple" => Color.FromRgb(36, 12, 48),
             "DarkSlateGray" => Colors.DarkSlateGray,
-            _ => Color.FromRgb(0, 0, 0)
+            _ => Colors.Black
         };
         // Opacity is a percentage mapped to a byte alpha; for example 80 gives round(204.0) = 204.
         var alpha = (byte)Math.Round(Math.Clamp(settings.LyricPanelOpacity, 0, 100) * 2.55);
@@ -655,7 +655,7 @@ public partial class KaraokeWindow : UserControl
     /// <summary>
     /// Shows and starts playback for a library song selected for the current guest.
     /// </summary>
-    public void ShowSong(LannoFen.Models.Song song)
+    public void ShowSong(Song song)
     {
         if (song is null)
             return;
@@ -684,7 +684,7 @@ public partial class KaraokeWindow : UserControl
         // CD+G companions only accompany audio files; MIDI songs never have one.
         var songExtension = Path.GetExtension(song.FilePath ?? string.Empty);
         _currentCdgPath = IsAudioFile(songExtension)
-            ? Path.ChangeExtension(song.FilePath!, ".cdg")
+            ? Path.ChangeExtension(song.FilePath, ".cdg")
             : null;
         var hasCdg = !string.IsNullOrWhiteSpace(_currentCdgPath) && File.Exists(_currentCdgPath);
 
@@ -708,7 +708,7 @@ public partial class KaraokeWindow : UserControl
             explicitLyricsPath);
 
         var hasLrc = !string.IsNullOrWhiteSpace(explicitLyricsPath) && File.Exists(explicitLyricsPath);
-        _timedLyrics = hasLrc ? LyricsHelper.ParseLrcEntries(explicitLyricsPath!) : [];
+        _timedLyrics = hasLrc ? LyricsHelper.ParseLrcEntries(explicitLyricsPath) : [];
         _currentLyricIndex = 0;
 
         if (_timedLyrics.Count > 0 && !isMidiSong)
@@ -731,7 +731,7 @@ public partial class KaraokeWindow : UserControl
         Video.IsMuted = false;
         // The volume is taken from the main window slider (0 to 100) so a new song starts at the
         // operator's level.
-        Video.Volume = (Application.Current.MainWindow as MainWindow) is MainWindow main
+        Video.Volume = Application.Current.MainWindow is MainWindow main
             ? Math.Clamp(main.VolumeSlider.Value / 100.0, 0, 1)
             : 1;
 
